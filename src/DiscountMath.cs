@@ -21,8 +21,9 @@ namespace OneGuaranteedHaggle
         {
             if (currentValueThousands <= 0) return 0f;
             var percent = Math.Max(0, Math.Min(100, finalPricePercent));
-            var finalValueFactor = (100 - percent) / 100d;
-            var removed = Math.Max((int)Math.Ceiling(currentValueThousands * finalValueFactor), MinRemovedK);
+            // Rounds up in whole numbers: a double product such as 25 × 0.56 = 14.000000000000002
+            // would round up one thousand too many.
+            var removed = Math.Max((currentValueThousands * (100 - percent) + 99) / 100, MinRemovedK);
             if (removed <= 0) return 0f;
             if (removed >= currentValueThousands) return 1f;
             // The 0.001 keeps value × fraction just under the whole number to be removed.
